@@ -16,11 +16,11 @@ fi
 ln -sf "$out/pwsh/pwsh" "$out/path/WindowsPowerShell/v1.0/powershell.exe"
 ln -sf "$out/pwsh/pwsh" "$out/path/WindowsPowerShell\\v1.0\\powershell.exe"
 gcc -shared -fPIC -Wl,-soname,libshell32.so -o "$out/libshell32.so" stubs/windows.c
-if [ ! -f "$out/launcher-updates.example.key" ]; then
+# The update server's certificate, made once a machine and trusted by the system and by Mono's store.
+cert=/usr/local/share/ca-certificates/launcher-updates.example.crt key=/etc/ssl/private/launcher-updates.example.key
+if [ ! -f "$key" ]; then
     openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=launcher-updates.example \
-        -addext subjectAltName=DNS:launcher-updates.example \
-        -keyout "$out/launcher-updates.example.key" -out "$out/launcher-updates.example.crt" 2>/dev/null
-    cp "$out/launcher-updates.example.crt" /usr/local/share/ca-certificates/
+        -addext subjectAltName=DNS:launcher-updates.example -keyout "$key" -out "$cert" 2>/dev/null
     update-ca-certificates >/dev/null 2>&1
 fi
 grep -q ' launcher-updates.example$' /etc/hosts || echo '127.0.0.1 launcher-updates.example' >> /etc/hosts
@@ -33,11 +33,11 @@ fi
 trap 'kill $(jobs -p) 2>/dev/null || true' EXIT
 case "${1:-}" in
 test)
-    python3 stubs/update-server.py stubs/client 1.1.0 "$out" &
+    python3 stubs/update-server.py stubs/client 1.1.0 "$out" "$cert" "$key" &
     XDG_DATA_HOME=$(mktemp -d) dotnet test tests/Rebirth.Tests
     ;;
 desktop)
-    python3 stubs/update-server.py "${2:-stubs/client}" "${3:-1.1.0}" "$out" &
+    python3 stubs/update-server.py "${2:-stubs/client}" "${3:-1.1.0}" "$out" "$cert" "$key" &
     dotnet build src/Rebirth.csproj
     rm -rf "$app/client" && cp -r stubs/client "$app/client"
     mono "$app/Rebirth.exe"

@@ -2,10 +2,10 @@
 # Stand-in for the Rebirth release server, launcher-updates.example. It packs a client folder as a
 # release zip with the given version in its version.txt, and serves over HTTPS on 127.0.0.1:443 the
 # release manifest (/downloads/desktop/stable.json) and the zip it describes, read from disk on each request.
-# Usage: update-server.py CLIENT VERSION FOLDER  (FOLDER holds launcher-updates.example.crt/.key and gets the zip)
+# Usage: update-server.py CLIENT VERSION FOLDER CERT KEY  (FOLDER gets the zip)
 import hashlib, http.server, json, os, ssl, sys, zipfile
 
-client, version, folder = sys.argv[1:4]
+client, version, folder, cert, key = sys.argv[1:6]
 name = "rebirth-" + version + ".zip"
 archive = os.path.join(folder, name)
 with zipfile.ZipFile(archive, "w", zipfile.ZIP_DEFLATED) as pack:
@@ -41,7 +41,7 @@ class Handler(http.server.BaseHTTPRequestHandler):
 
 server = http.server.ThreadingHTTPServer(("127.0.0.1", 443), Handler)
 context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
-context.load_cert_chain(os.path.join(folder, "launcher-updates.example.crt"), os.path.join(folder, "launcher-updates.example.key"))
+context.load_cert_chain(cert, key)
 server.socket = context.wrap_socket(server.socket, server_side=True)
 print("Serving Rebirth " + version + " from " + client, flush=True)
 server.serve_forever()
