@@ -31,13 +31,17 @@ if [ -z "${DISPLAY:-}" ]; then
     export DISPLAY=:99
 fi
 trap 'kill $(jobs -p) 2>/dev/null || true' EXIT
+serve() {   # the update server offering client folder $1 as version $2, once it listens
+    python3 stubs/update-server.py "$1" "$2" "$out" "$cert" "$key" &
+    while kill -0 $! 2>/dev/null && ! (: </dev/tcp/127.0.0.1/443) 2>/dev/null; do sleep 0.2; done
+}
 case "${1:-}" in
 test)
-    python3 stubs/update-server.py stubs/client 1.1.0 "$out" "$cert" "$key" &
+    serve stubs/client 1.1.0
     XDG_DATA_HOME=$(mktemp -d) dotnet test tests/Rebirth.Tests
     ;;
 desktop)
-    python3 stubs/update-server.py "${2:-stubs/client}" "${3:-1.1.0}" "$out" "$cert" "$key" &
+    serve "${2:-stubs/client}" "${3:-1.1.0}"
     dotnet build src/Rebirth.csproj
     rm -rf "$app/client" && cp -r stubs/client "$app/client"
     mono "$app/Rebirth.exe"
