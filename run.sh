@@ -7,9 +7,9 @@ set -euo pipefail
 cd "$(dirname "$0")"
 out=$PWD/.build app=$PWD/src/bin/Debug/net48
 mkdir -p "$out/path/WindowsPowerShell/v1.0"
-if ! command -v mono >/dev/null || ! command -v Xvfb >/dev/null; then
+if ! command -v mono >/dev/null || ! command -v Xvfb >/dev/null || ! command -v python3 >/dev/null; then
     apt-get update -qq
-    DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-complete libgdiplus xvfb
+    DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-complete libgdiplus xvfb python3
 fi
 [ -x "$out/pwsh/pwsh" ] || dotnet tool install --tool-path "$out/pwsh" PowerShell --version 7.6.10
 # Mono starts the launcher's WindowsPowerShell\v1.0\powershell.exe by that literal name, then with slashes.
