@@ -90,9 +90,8 @@ static class Updates {
 	internal static async Task<string> Check(string installed, Action<string, int> progress, CancellationToken cancel) {
 		string archive = null; string stage = null;
 		try {
-			HttpClientHandler noRedirect = new HttpClientHandler { AllowAutoRedirect = false };
 			Release release;
-			using (HttpClient web = new HttpClient(noRedirect)) {
+			using (HttpClient web = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false })) {
 				web.Timeout = TimeSpan.FromSeconds(5);
 				using (HttpResponseMessage response = await web.GetAsync(Manifest, cancel)) {
 					response.EnsureSuccessStatusCode();
@@ -108,8 +107,7 @@ static class Updates {
 			Directory.CreateDirectory(versions);
 			stage = Path.Combine(versions, "pending-" + Guid.NewGuid().ToString("N"));
 			archive = stage + ".zip";
-			HttpClientHandler handler = new HttpClientHandler { AllowAutoRedirect = false };
-			using (HttpClient downloader = new HttpClient(handler)) {
+			using (HttpClient downloader = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false })) {
 				downloader.Timeout = TimeSpan.FromMinutes(10);
 				using (HttpResponseMessage response = await downloader.GetAsync(release.url, HttpCompletionOption.ResponseHeadersRead, cancel)) {
 					response.EnsureSuccessStatusCode();
